@@ -1,0 +1,9 @@
+namespace BraviNor.Base.Enums
+{
+    public enum VitWebType
+    {
+        VisualRetail,
+        VisualAdvertising,
+        VisualPublic
+    }
+}

@@ -1,0 +1,10 @@
+using BraviNor.Base.Models;
+
+namespace BraviNor.Base.Interfaces
+{
+    public interface ISharedStorage
+    {
+        Task<List<Feed>> GetFeedsToUpdate(string apiName);
+        Task UpdateLastFetched(int id);
+    }
+}

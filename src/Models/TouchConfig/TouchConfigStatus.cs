@@ -1,0 +1,8 @@
+namespace BraviNor.Base.Models.TouchConfig
+{
+    public enum TouchConfigStatus
+    {
+        OK,
+        Error
+    }
+}
