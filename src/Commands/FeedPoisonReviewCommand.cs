@@ -1,6 +1,7 @@
 using System.Text.Json;
 using BraviNor.Base.Entities;
 using BraviNor.Base.Interfaces;
+using BraviNor.Base.Services;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -18,7 +19,7 @@ public static partial class FeedPoisonReviewCommand
         if(Matches(args,LocalizedCommandNames.Help))
         {
             var job=selectJob();
-            Console.WriteLine(Help.Replace("{JOB}",job.JobId.ToString()));
+            Console.WriteLine(Help.Replace("{JOB}",job.Name));
             return 0;
         }
 
@@ -26,7 +27,7 @@ public static partial class FeedPoisonReviewCommand
         if(args.Length is <2 or >7 || !Matches(args[0],"review"))
         {
             var rejectedJob=selectJob();
-            await Console.Error.WriteLineAsync("Usage: "+Help.Replace("{JOB}",rejectedJob.JobId.ToString()));
+            await Console.Error.WriteLineAsync("Usage: "+Help.Replace("{JOB}",rejectedJob.Name));
             return 1;
         }
 
@@ -35,22 +36,22 @@ public static partial class FeedPoisonReviewCommand
         // arguments.
         var switches=TryParseSwitches(args.Skip(3).ToArray(),out var reviewer,out var note);
         var identifierArguments=args.Skip(2).Take(operation=="list"?0:1).ToArray();
-        var poisonId=Guid.Empty;
+        var poisonId=identifierArguments.FirstOrDefault();
 
         // Close and replay need all seven arguments with a non-blank reviewer and note; inspect
         // accepts no switches.
         if(!switches || (operation=="list" && (args.Length!=2 || identifierArguments.Length!=0)) ||
            (operation=="inspect" && (args.Length!=3 || identifierArguments.Length==0 || reviewer!=null || note!=null)) ||
            operation is "close" or "replay" && (args.Length!=7 || identifierArguments.Length==0 || string.IsNullOrWhiteSpace(reviewer) || string.IsNullOrWhiteSpace(note)) ||
-           operation is not "list" and not "inspect" and not "close" and not "replay" || (operation!="list" && !Guid.TryParse(identifierArguments.FirstOrDefault(),out poisonId)))
+           operation is not "list" and not "inspect" and not "close" and not "replay" || (operation!="list" && !TableFeedExecutionStore.IsPoisonId(poisonId)))
         {
             var job=selectJob();
-            await Console.Error.WriteLineAsync("Usage: "+Help.Replace("{JOB}",job.JobId.ToString()));
+            await Console.Error.WriteLineAsync("Usage: "+Help.Replace("{JOB}",job.Name));
             return 1;
         }
 
         // Goes to stderr so stdout carries only the JSON result.
-        Console.Error.WriteLine("Running poison review "+operation+" for "+selectJob().JobId+".");
+        Console.Error.WriteLine("Running poison review "+operation+" for "+selectJob().Name+".");
         var builder=createBuilder(args);
         var host=builder.Build();
 
@@ -70,24 +71,30 @@ public static partial class FeedPoisonReviewCommand
                         var reviews=new List<FeedPoisonReview>();
                         // Reviews are buffered before printing so the output is a single JSON
                         // document.
-                        await using(var asyncReviews=service.ListOpenAsync(selectJob().JobId,destinationToken).GetAsyncEnumerator(destinationToken))while(await asyncReviews.MoveNextAsync())reviews.Add(asyncReviews.Current);
-                        Console.WriteLine(JsonSerializer.Serialize(new{job=selectJob().JobId,reviews},Json));
+                        await using(var asyncReviews=service.ListAsync(selectJob().Name,destinationToken).GetAsyncEnumerator(destinationToken))while(await asyncReviews.MoveNextAsync())reviews.Add(asyncReviews.Current);
+                        Console.WriteLine(JsonSerializer.Serialize(new{job=selectJob().Name,reviews},Json));
                         return 0;
                     case "inspect":
-                        var inspected=await service.InspectAsync(poisonId,destinationToken);
+                        var inspected=await service.InspectAsync(selectJob().Name,poisonId,destinationToken);
                         if(inspected==null){Console.Error.WriteLine("Poison publication was not found.");return 1;}
                         Write(inspected);
                         return 0;
                     case "close":
-                        Write(await service.CloseAsync(poisonId,reviewer!,note!,destinationToken));
+                        await service.CloseAsync(selectJob().Name,poisonId,reviewer!,note!,destinationToken);
+                        Write(await service.InspectAsync(selectJob().Name,poisonId,destinationToken));
                         return 0;
                     case "replay":
-                        var replay=await service.ReplayAsync(poisonId,reviewer!,note!,destinationToken);
+                        var replay=await service.ReplayAsync(selectJob().Name,poisonId,reviewer!,note!,destinationToken);
                         Write(replay);
-                        // Any outcome other than "queued" means publication is still in progress,
-                        // reported as busy.
-                        return replay.Outcome=="queued"?0:2;
+                        // A replay that was not published is reported as busy.
+                        return replay.Published?0:2;
                 }
+            }
+            catch(Exception exception) when (exception is InvalidOperationException or ArgumentException)
+            {
+                // The store reports an unknown or unreviewable poison by throwing.
+                await Console.Error.WriteLineAsync(exception.Message);
+                return 1;
             }
             finally
             {
@@ -97,7 +104,7 @@ public static partial class FeedPoisonReviewCommand
         finally
         {
             await host.StopAsync();
-            await host.DisposeAsync();
+            host.Dispose();
         }
 
         // Reached only if the switch falls through, which validation above should prevent.

@@ -1,4 +1,4 @@
-using BraviNor.Base.Models;
+using BraviNor.Base.Entities;
 using Microsoft.EntityFrameworkCore;
 
 namespace BraviNor.Base.Data

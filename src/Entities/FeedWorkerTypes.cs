@@ -17,8 +17,8 @@ public sealed record FeedProcessingClaim(FeedExecutionMessage Message, Guid Proc
     public string LockRowKey { get; init; } = "processing-lock";
 }
 
-public sealed record FeedProcessingDecision(FeedProcessingDisposition Disposition, FeedProcessingClaim? Claim = null,
-    TimeSpan? Delay = null, string? Reason = null, bool NotificationSent = false);
+public sealed record FeedProcessingDecision(FeedExecutionDisposition Disposition, int Attempt, Guid? ExecutionId,
+    DateTimeOffset? LeaseUntilUtc, FeedProcessingClaim? Claim = null);
 
 /// <summary>
 /// The pop receipt is kept with the delivery because Azure Storage Queues need it to update or

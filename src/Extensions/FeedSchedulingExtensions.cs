@@ -47,6 +47,10 @@ public static class FeedSchedulingExtensions
         if (queueMap is not null)
         {
             services.AddSingleton(queueMap);
+            // Pending initial imports are published to the mapped queues.
+            services.AddSingleton<FeedInitialImportSignal>();
+            services.AddScoped<FeedInitialImportPublisher>();
+            services.AddHostedService<FeedInitialImportWorker>();
         }
 
         // An absolute URI uses the token credential; any other value is passed to the string

@@ -38,6 +38,7 @@ public static class FeedWorkerGroupExtensions
         services.TryAddSingleton(TimeProvider.System);
         services.TryAddSingleton(FeedTelemetry.Activity);
         services.AddSingleton<IFeedQueueTransportFactory, FeedQueueTransportFactory>();
+        services.AddScoped<FeedMessageProcessor>();
         foreach (var processor in group.Jobs)
         {
             // Job types are scoped so each processed message can get its own instance and scoped

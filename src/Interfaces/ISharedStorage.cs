@@ -1,4 +1,4 @@
-using BraviNor.Base.Models;
+using BraviNor.Base.Entities;
 
 namespace BraviNor.Base.Interfaces
 {

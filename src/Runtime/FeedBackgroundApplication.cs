@@ -46,6 +46,7 @@ public sealed class FeedBackgroundApplication<TContext>
         var worker = options.SelectWorker();
         var jobs = worker?.Jobs ?? [options.SelectJob()];
         var builder = CreateBuilder(args, jobs, requireBlobStorage: true);
+        builder.Configuration.ValidateFeedWorkerConfiguration(jobs);
 
         // A null worker means default mode: one job, registered through AddWorker rather than as a
         // group.
@@ -97,13 +98,13 @@ public sealed class FeedBackgroundApplication<TContext>
         // The returned credential is shared by base and blob services.
         var credential = builder.LoadFeedJobConfiguration(
             jobs,
-            enableBlobStorage: blobsEnabled);
+            useBlobs: blobsEnabled);
 
         builder.AddBaseBackgroundServices<TContext>(
-            modules: options.GetModules(jobs),
-            configure: baseOptions =>
+            feedConfigurations: options.GetModules(jobs),
+            configureOptions: baseOptions =>
                 options.ConfigureBaseOptions?.Invoke(builder.Configuration, baseOptions),
-            azureCredential: credential);
+            credential: credential);
 
         // Blob services are registered only when enabled, whatever the jobs need.
         if (blobsEnabled)

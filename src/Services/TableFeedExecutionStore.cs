@@ -530,12 +530,7 @@ internal sealed class TableFeedExecutionStore : IFeedExecutionQueryStore, IFeedE
         string poisonId, CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(poisonId);
-        // Accepts "execution-" followed by 32 hex digits, or "raw-" followed by 64 hex digits (68
-        // characters in total), matching the IDs built by PreparePoisonAsync.
-        if (!(poisonId.StartsWith("execution-", StringComparison.Ordinal) &&
-            Guid.TryParseExact(poisonId[10..], "N", out _)) &&
-            !(poisonId.StartsWith("raw-", StringComparison.Ordinal) && poisonId.Length == 68 &&
-            poisonId[4..].All(Uri.IsHexDigit)))
+        if (!IsPoisonId(poisonId))
         {
             throw new ArgumentException("Use the PoisonId from the poison list, not an execution or queue message ID.",
                 nameof(poisonId));
@@ -546,6 +541,16 @@ internal sealed class TableFeedExecutionStore : IFeedExecutionQueryStore, IFeedE
         return response.HasValue ? response.Value! :
             throw new InvalidOperationException("Poison item was not found in this deployment/job.");
     }
+
+    /// <summary>
+    /// Accepts "execution-" followed by 32 hex digits, or "raw-" followed by 64 hex digits (68
+    /// characters in total), matching the IDs built by PreparePoisonAsync.
+    /// </summary>
+    internal static bool IsPoisonId(string? poisonId) => poisonId is not null &&
+        (poisonId.StartsWith("execution-", StringComparison.Ordinal) &&
+            Guid.TryParseExact(poisonId[10..], "N", out _) ||
+        poisonId.StartsWith("raw-", StringComparison.Ordinal) && poisonId.Length == 68 &&
+            poisonId[4..].All(Uri.IsHexDigit));
 
     private static void RequireConfirmed(FeedPoisonEntity row)
     {
@@ -584,7 +589,7 @@ internal sealed class TableFeedExecutionStore : IFeedExecutionQueryStore, IFeedE
         TimeSpan leaseDuration, CancellationToken cancellationToken)
     {
         // A worker group that does not bind this job skips the message without touching storage.
-        if (_workerGroup is not null && !_workerGroup.Bindings.Any(x => x.Job.JobName == message.JobName))
+        if (_workerGroup is not null && !_workerGroup.Jobs.Any(x => x.Job.JobName == message.JobName))
         {
             return new(FeedExecutionDisposition.OfflineSkipped, 0, null, null);
         }

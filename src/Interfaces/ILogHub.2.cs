@@ -1,9 +1,0 @@
-using System.Threading.Tasks;
-
-namespace BraviNor.Base.Interfaces
-{
-    public interface ILogHub
-    {
-        Task Log(object logMessage);
-    }
-}
