@@ -25,6 +25,32 @@ public class PublisherTests
         Assert.Empty(sandbox.Messages("other"));
     }
 
+    [Fact]
+    public async Task ExecutionQueriesPageThroughActiveExecutionsAndFindOneById()
+    {
+        var sandbox = new Sandbox();
+        var feeds = new[] { sandbox.AddFeed("echo", "a"), sandbox.AddFeed("echo", "b"), sandbox.AddFeed("echo", "c") };
+        await sandbox.Application().RunPublisherAsync(sandbox.Args());
+        using var host = sandbox.Application().CreateBuilder(sandbox.Args()).Build();
+        var store = host.Services.GetRequiredService<IFeedExecutionQueryStore>();
+
+        var seen = new List<FeedExecutionObservation>();
+        string? token = null;
+        do
+        {
+            var page = await store.GetActiveExecutionsAsync("common", "echo", 1, token, CancellationToken.None);
+            Assert.True(page.Items.Count <= 1);
+            seen.AddRange(page.Items);
+            token = page.ContinuationToken;
+        }
+        while (token is not null);
+        var one = await store.GetExecutionAsync("common", "echo", seen[1].ExecutionId, CancellationToken.None);
+
+        Assert.Equal(feeds, seen.Select(execution => execution.FeedId).Order());
+        Assert.Equal(seen[1].FeedId, one.Execution.FeedId);
+        Assert.Null(await store.GetExecutionAsync("common", "echo", Guid.NewGuid(), CancellationToken.None));
+    }
+
     [Theory]
     [InlineData("--FeedPublishing:Enabled=false")]
     [InlineData("--FeedOwnership:echo=Paused")]

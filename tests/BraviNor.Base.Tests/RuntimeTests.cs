@@ -1,4 +1,6 @@
 using System.Text.Json;
+using BraviNor.Base.Commands;
+using BraviNor.Base.Data;
 using BraviNor.Base.Host;
 using BraviNor.Base.Runtime;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -34,6 +36,25 @@ public class RuntimeTests
         Assert.Contains("FEED_JOB_NAME", missing.Error);
         Assert.Equal(0, selected.Exit);
         Assert.Equal("assets", JsonDocument.Parse(selected.Out).RootElement.GetProperty("WorkerGroup").GetString());
+    }
+
+    [Fact]
+    public async Task CheckSqlPrintsEachJobsFeedCountAndFailsOnAFailedCheck()
+    {
+        var sandbox = new Sandbox();
+        sandbox.AddFeed("totals", "1,2");
+        sandbox.AddFeed("totals", "3");
+        Environment.SetEnvironmentVariable("FEED_JOB_NAME", "totals");
+        var check = await Sandbox.CaptureAsync(() => FeedCatalogue.CreateRuntimeOptions().Commands["check-sql"](sandbox.Args()));
+        Environment.SetEnvironmentVariable("FEED_JOB_NAME", null);
+        var failed = await Sandbox.CaptureAsync(() => FeedSqlConnectivityCommand.RunAsync<FeedsContext>(
+            sandbox.Args(), [Sandbox.Echo], sandbox.Application().CreateBuilder, (_, _, _) => Task.FromResult(1)));
+
+        Assert.Equal(0, check.Exit);
+        Assert.Contains("SQL connectivity check returned 1.", check.Out);
+        Assert.Contains("totals: 2 feeds.", check.Out);
+        Assert.Contains("snapshot: 0 feeds.", check.Out);
+        Assert.Equal(1, failed.Exit);
     }
 
     [Fact]
