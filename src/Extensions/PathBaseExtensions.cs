@@ -8,7 +8,7 @@ namespace BraviNor.Base.Extensions
         {
             // Null or blank input becomes an empty base; a missing leading slash is added, so
             // "feeds" becomes "/feeds".
-            pathBase = pathBase ?? "";
+            pathBase = string.IsNullOrWhiteSpace(pathBase) ? "" : pathBase;
             if (!string.IsNullOrWhiteSpace(pathBase) && !pathBase.StartsWith("/"))
             {
                 pathBase = "/" + pathBase;

@@ -61,13 +61,12 @@ internal sealed class FeedSentryLogFilter(FeedLogRedactor redactor)
                 }
             }
 
-            // Redacts attributes the SDK adds itself; a null result is replaced with "[Filtered]"
-            // so the key stays present.
+            // Attributes the SDK adds itself are held to the same rule.
             foreach (var key in DefaultAttributes)
             {
-                if (log.TryGetAttribute(key, out var value2))
+                if (log.TryGetAttribute(key, out var value2) && !Equals(redactor.RedactProperty(key, value2), value2))
                 {
-                    log.SetAttribute(key, redactor.RedactProperty(key, value2) ?? "[Filtered]");
+                    return null;
                 }
             }
 

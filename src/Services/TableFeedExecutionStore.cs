@@ -631,13 +631,13 @@ internal sealed class TableFeedExecutionStore : IFeedExecutionQueryStore, IFeedE
             // If the history row is missing while the slot exists, one is synthesized here and
             // inserted by Add in the transaction below, detected through a default ETag.
             history ??= Create(message, partition, execution, token, now);
-            // The token created above is handed out here without writing it to any row.
             if (slot.ExecutionId != message.ExecutionId)
             {
                 // Slot identity is authoritative. An unreadable/malformed
                 // envelope can name the wrong execution while the storage slot
                 // still belongs to a parent or replayed occurrence. Serve the
-                // current slot so its own immutable message is readable.
+                // current slot so its own immutable message is readable; it is
+                // acquired below like its own message would be.
                 if (slot.State == Publishing && slot.PublicationLeaseUntilUtc > now)
                     return new(FeedExecutionDisposition.NotPublished, 0, null, null);
                 history = await ReadAsync(partition, Execution(slot.ExecutionId), cancellationToken)
@@ -648,8 +648,8 @@ internal sealed class TableFeedExecutionStore : IFeedExecutionQueryStore, IFeedE
                 {
                     throw new InvalidOperationException("Current execution identity is inconsistent.");
                 }
-                return new(FeedExecutionDisposition.Process, history.Attempt, null, null,
-                    new FeedProcessingClaim(current, token, history.Attempt, false));
+                message = current;
+                execution = Execution(current.ExecutionId);
             }
             if (history.State == "Completed")
             {
@@ -699,6 +699,12 @@ internal sealed class TableFeedExecutionStore : IFeedExecutionQueryStore, IFeedE
             else if (history.NextAttemptUtc is { } due && due > now)
             {
                 return new(FeedExecutionDisposition.NotDue, history.Attempt, null, null);
+            }
+
+            // A live gate belongs to another execution of this deployment and job, so this one waits.
+            if (currentLock?.ProcessingLeaseUntilUtc is { } gateLease && gateLease > now)
+            {
+                return new(FeedExecutionDisposition.Busy, 0, currentLock.ExecutionId, gateLease);
             }
 
             // Queue metadata is diagnostic only; durable monotonic progress is

@@ -46,6 +46,29 @@ public class WorkerTests
     }
 
     [Fact]
+    public async Task OneExecutionOfAJobHoldsTheGateAndAStaleMessageClaimsTheSlotsOwn()
+    {
+        var sandbox = new Sandbox();
+        sandbox.AddFeed("echo", "a");
+        sandbox.AddFeed("echo", "b");
+        await sandbox.Application().RunPublisherAsync(sandbox.Args());
+        var messages = sandbox.Messages("echo");
+        using var host = sandbox.Application().CreateBuilder(sandbox.Args()).Build();
+        var store = host.Services.GetRequiredService<IFeedProcessingStore>();
+        var lease = TimeSpan.FromMinutes(1);
+
+        var stale = await store.TryAcquireAsync(messages[0] with { ExecutionId = Guid.NewGuid() }, lease, CancellationToken.None);
+        var own = await store.TryAcquireAsync(messages[0], lease, CancellationToken.None);
+        var otherFeed = await store.TryAcquireAsync(messages[1], lease, CancellationToken.None);
+
+        Assert.Equal(FeedExecutionDisposition.Process, stale.Disposition);
+        Assert.Equal(messages[0].ExecutionId, stale.Claim!.Message.ExecutionId);
+        Assert.Equal(FeedExecutionDisposition.Busy, own.Disposition);
+        Assert.Equal(FeedExecutionDisposition.Busy, otherFeed.Disposition);
+        Assert.True(await store.RenewAsync(stale.Claim, lease, CancellationToken.None));
+    }
+
+    [Fact]
     public async Task UnreadableMessageBecomesRawPoison()
     {
         var sandbox = new Sandbox();
