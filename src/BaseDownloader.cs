@@ -7,20 +7,19 @@ using System.Text.Json;
 namespace BraviNor.Base;
 
 /// <summary>
-/// Generic parameter IApiService is a type parameter, not an interface, so any service type can be
-/// supplied per downloader.
+/// Any service type can be supplied per downloader.
 /// </summary>
-public abstract class BaseDownloader<TBaseStorage, IApiService>
+public abstract class BaseDownloader<TBaseStorage, TApiService>
 {
     private readonly ILogger _log = LogManager.GetCurrentClassLogger();
     protected readonly TBaseStorage Storage;
-    protected readonly IApiService ApiService;
+    protected readonly TApiService ApiService;
     protected readonly IMapper Mapper;
     protected readonly IMediaDownloader Media;
     protected readonly IBlobStorage Blob;
     protected readonly JsonSerializerOptions DefaultJsonSerializerOptions;
 
-    public BaseDownloader(TBaseStorage storage, IApiService apiService, IMapper mapper)
+    public BaseDownloader(TBaseStorage storage, TApiService apiService, IMapper mapper)
     {
         Storage = storage;
         ApiService = apiService;
@@ -37,7 +36,7 @@ public abstract class BaseDownloader<TBaseStorage, IApiService>
     /// Only this constructor sets Media and Blob; after the shorter one both stay null, so derived
     /// code must check before use.
     /// </summary>
-    public BaseDownloader(TBaseStorage storage, IApiService apiService, IMapper mapper, IMediaDownloader mediaDownloader, IBlobStorage blobStorage)
+    public BaseDownloader(TBaseStorage storage, TApiService apiService, IMapper mapper, IMediaDownloader mediaDownloader, IBlobStorage blobStorage)
     {
         Storage = storage;
         ApiService = apiService;

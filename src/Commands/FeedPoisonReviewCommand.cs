@@ -61,7 +61,7 @@ public static partial class FeedPoisonReviewCommand
             var scope=host.Services.CreateAsyncScope();
             var service=scope.ServiceProvider.GetRequiredService<IFeedPoisonReviewService>();
             // No cancellation is wired, so a started close or replay runs to completion.
-            var destinationToken=CancellationToken.None;
+            var cancellationToken=CancellationToken.None;
 
             try
             {
@@ -71,20 +71,20 @@ public static partial class FeedPoisonReviewCommand
                         var reviews=new List<FeedPoisonReview>();
                         // Reviews are buffered before printing so the output is a single JSON
                         // document.
-                        await using(var asyncReviews=service.ListAsync(selectJob().Name,destinationToken).GetAsyncEnumerator(destinationToken))while(await asyncReviews.MoveNextAsync())reviews.Add(asyncReviews.Current);
+                        await using(var asyncReviews=service.ListAsync(selectJob().Name,cancellationToken).GetAsyncEnumerator(cancellationToken))while(await asyncReviews.MoveNextAsync())reviews.Add(asyncReviews.Current);
                         Console.WriteLine(JsonSerializer.Serialize(new{job=selectJob().Name,reviews},Json));
                         return 0;
                     case "inspect":
-                        var inspected=await service.InspectAsync(selectJob().Name,poisonId,destinationToken);
+                        var inspected=await service.InspectAsync(selectJob().Name,poisonId,cancellationToken);
                         if(inspected==null){Console.Error.WriteLine("Poison publication was not found.");return 1;}
                         Write(inspected);
                         return 0;
                     case "close":
-                        await service.CloseAsync(selectJob().Name,poisonId,reviewer!,note!,destinationToken);
-                        Write(await service.InspectAsync(selectJob().Name,poisonId,destinationToken));
+                        await service.CloseAsync(selectJob().Name,poisonId,reviewer!,note!,cancellationToken);
+                        Write(await service.InspectAsync(selectJob().Name,poisonId,cancellationToken));
                         return 0;
                     case "replay":
-                        var replay=await service.ReplayAsync(selectJob().Name,poisonId,reviewer!,note!,destinationToken);
+                        var replay=await service.ReplayAsync(selectJob().Name,poisonId,reviewer!,note!,cancellationToken);
                         Write(replay);
                         // A replay that was not published is reported as busy.
                         return replay.Published?0:2;

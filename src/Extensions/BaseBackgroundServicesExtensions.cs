@@ -82,9 +82,9 @@ public static class BaseBackgroundServicesExtensions
       {
         // The token is requested only so GetDbSuffix can derive a per-developer database name from
         // it; production hosts keep the connection string unchanged.
-        var cred = credential!.GetToken(new(["https://graph.microsoft.com/.default"]), default);
-        var prefix = BaseServicesExtensions.GetDbSuffix(cred);
-        options.ConnectionString = options.ConnectionString.Replace("{DbSuffix}", prefix, StringComparison.InvariantCultureIgnoreCase);
+        var token = credential!.GetToken(new(["https://graph.microsoft.com/.default"]), default);
+        var suffix = BaseServicesExtensions.GetDbSuffix(token);
+        options.ConnectionString = options.ConnectionString.Replace("{DbSuffix}", suffix, StringComparison.InvariantCultureIgnoreCase);
       }
     }
 

@@ -28,10 +28,10 @@ namespace BraviNor.Base.Extensions
 
         public static void UseLoggerHub(this WebApplication app)
         {
-            var AssemblyLocation = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            var assemblyLocation = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             app.UseFileServer(new FileServerOptions
             {
-                FileProvider = new PhysicalFileProvider(System.IO.Path.Join(AssemblyLocation, "Pages", "Logs")),
+                FileProvider = new PhysicalFileProvider(System.IO.Path.Join(assemblyLocation, "Pages", "Logs")),
                 RequestPath = "/hangfire/logs/iframe"
             });
 

@@ -64,7 +64,7 @@ internal sealed class FeedSentryLogFilter(FeedLogRedactor redactor)
             // Attributes the SDK adds itself are held to the same rule.
             foreach (var key in DefaultAttributes)
             {
-                if (log.TryGetAttribute(key, out var value2) && !Equals(redactor.RedactProperty(key, value2), value2))
+                if (log.TryGetAttribute(key, out var attribute) && !Equals(redactor.RedactProperty(key, attribute), attribute))
                 {
                     return null;
                 }

@@ -17,9 +17,9 @@ public interface IFeedsRepository : IRepository
 	Task<Feed> GetFeed(string apiName, string arguments);
 
 	/// <summary>
-	/// Returns feeds used after the given time, despite the parameter name.
+	/// Returns feeds used after the given time.
 	/// </summary>
-	Task<List<Feed>> GetRecentFeeds(DateTime lastUsedTimespan);
+	Task<List<Feed>> GetRecentFeeds(DateTime lastUsedAfter);
 
 	Task<List<Feed>> GetFeedsToUpdate(string apiName);
 

@@ -23,8 +23,8 @@ internal sealed class FeedsRepository(IFeedsContext context) : IFeedsRepository
 	public Task<Feed> GetFeed(string apiName, string arguments) =>
 		context.Feeds.FirstOrDefaultAsync(feed => feed.ApiName == apiName && feed.Arguments == arguments);
 
-	public Task<List<Feed>> GetRecentFeeds(DateTime lastUsedTimespan) =>
-		context.Feeds.Where(feed => feed.LastUsed > lastUsedTimespan).ToListAsync();
+	public Task<List<Feed>> GetRecentFeeds(DateTime lastUsedAfter) =>
+		context.Feeds.Where(feed => feed.LastUsed > lastUsedAfter).ToListAsync();
 
 	public Task<List<Feed>> GetFeedsToUpdate(string apiName) =>
 		OfJob(apiName).OrderBy(feed => feed.Id).ToListAsync();

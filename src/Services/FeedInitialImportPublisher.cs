@@ -55,7 +55,7 @@ internal sealed class FeedInitialImportPublisher(
       var currentActivity = Activity.Current;
       // Trace context is carried only for W3C-format activities, since traceparent cannot hold
       // hierarchical IDs.
-      var observability = currentActivity?.IdFormat == ActivityIdFormat.W3C ? currentActivity : null;
+      var traceActivity = currentActivity?.IdFormat == ActivityIdFormat.W3C ? currentActivity : null;
       var message = new FeedExecutionMessage
       {
          SchemaVersion = 1,
@@ -65,8 +65,8 @@ internal sealed class FeedInitialImportPublisher(
          ExecutionId = executionId,
          ScheduledAtUtc = requestedAt,
          EnqueuedAtUtc = clock.GetUtcNow(),
-         TraceParent = observability?.Id,
-         TraceState = observability?.TraceStateString
+         TraceParent = traceActivity?.Id,
+         TraceState = traceActivity?.TraceStateString
       };
 
       // A null claim means another attempt already prepared this execution; the status check below
