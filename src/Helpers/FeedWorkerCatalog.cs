@@ -33,7 +33,7 @@ public static class FeedWorkerCatalog
             // Groups with no settings entry get 0.5 CPU, "1Gi", 0 to 1 replicas and queue target
             // 1; from the checks above, only groups from jobs without a WorkerGroup reach this
             // default.
-            var settings = workerSettings.GetValueOrDefault(group.Key) ?? new FeedWorkerSettings(0.5, "1Gi", 0, 1, 1);
+            var settings = workerSettings.GetValueOrDefault(group.Key) ?? new FeedWorkerSettings();
             // Every worker must scale to zero, so MinReplicas other than 0 is rejected;
             // MaxReplicas 1 to 10, CPU 0.25 to 4.
             if (settings.MinReplicas is not 0 || settings.MaxReplicas is < 1 or > 10 ||

@@ -55,7 +55,7 @@ internal sealed class FeedExecutionPublisher : IFeedExecutionPublisher
       ArgumentException.ThrowIfNullOrWhiteSpace(message.JobName);
       // Only schema version 1 is accepted; a newer shape is refused before it reaches workers that
       // may not read it.
-      if (message.SchemaVersion != 1) throw new ArgumentException("Unsupported message schema version.", nameof(message));
+      if (message.SchemaVersion != FeedExecutionMessage.CurrentSchemaVersion) throw new ArgumentException("Unsupported message schema version.", nameof(message));
       if (message.FeedId <= 0 || message.ExecutionId == Guid.Empty) throw new ArgumentException("FeedId and ExecutionId must be valid.", nameof(message));
       // Both timestamps must be set and carry a zero offset, so a local-time value is rejected
       // even when it names the same instant.

@@ -58,7 +58,7 @@ internal sealed class FeedInitialImportPublisher(
       var traceActivity = currentActivity?.IdFormat == ActivityIdFormat.W3C ? currentActivity : null;
       var message = new FeedExecutionMessage
       {
-         SchemaVersion = 1,
+         SchemaVersion = FeedExecutionMessage.CurrentSchemaVersion,
          DeploymentScope = scope,
          JobName = jobName,
          FeedId = feed.Id,

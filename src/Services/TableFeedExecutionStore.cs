@@ -423,7 +423,7 @@ internal sealed class TableFeedExecutionStore : IFeedExecutionQueryStore, IFeedE
             throw new InvalidOperationException("An unreadable/untracked request cannot be replayed. Fix the cause and use the normal publisher.");
         // Only schema version 1 is replayed, and the stored request must belong to the scope and
         // job being reviewed.
-        if (original.SchemaVersion != 1 ||
+        if (original.SchemaVersion != FeedExecutionMessage.CurrentSchemaVersion ||
             original.DeploymentScope != scope || original.JobName != jobName ||
             original.FeedId <= 0 || original.ExecutionId == Guid.Empty)
         {
