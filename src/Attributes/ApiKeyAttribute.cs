@@ -50,8 +50,8 @@ public class ApiKeyAttribute : Attribute, IAsyncAuthorizationFilter
 		// Anonymous markers are checked on endpoint metadata, MVC filters and action metadata, so
 		// any one of them skips the key check.
 		if (endpoint?.Metadata.GetMetadata<IAllowAnonymous>() is not null ||
-			System.Linq.Enumerable.Any(System.Linq.Enumerable.OfType<IAllowAnonymousFilter>(context.Filters)) ||
-			System.Linq.Enumerable.Any(System.Linq.Enumerable.OfType<IAllowAnonymous>(context.ActionDescriptor.EndpointMetadata)))
+			context.Filters.OfType<IAllowAnonymousFilter>().Any() ||
+			context.ActionDescriptor.EndpointMetadata.OfType<IAllowAnonymous>().Any())
 		{
 			return Task.CompletedTask;
 		}

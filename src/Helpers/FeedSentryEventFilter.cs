@@ -50,7 +50,7 @@ internal sealed class FeedSentryEventFilter(FeedLogRedactor redactor)
             // The writer must be disposed, which flushes it, before the stream is read.
             using (var writer = new Utf8JsonWriter(source))
             {
-                sentryEvent.WriteTo(writer, (IDiagnosticLogger)null);
+                sentryEvent.WriteTo(writer, null);
             }
 
             using var document = JsonDocument

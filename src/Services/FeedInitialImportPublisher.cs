@@ -45,7 +45,7 @@ internal sealed class FeedInitialImportPublisher(
       // A job missing from the queue map, or a map absent altogether, leaves the registration
       // pending.
       if (options.ExecutionQueues?.ContainsJob(jobName) != true) return false;
-      if (!IsPublishingEnabled(ref jobName)) return false;
+      if (!IsPublishingEnabled(jobName)) return false;
       // The scope comes from the path base without slashes, e.g. "/EU/" becomes "eu"; an empty
       // base falls back to "common".
       var scope = options.PathBase?.Trim('/').ToLowerInvariant();
@@ -78,7 +78,7 @@ internal sealed class FeedInitialImportPublisher(
             throw new InvalidOperationException("Initial publication claim does not match the registration.");
          // Ownership and the switch are checked again after the claim, so a flip during
          // preparation stops the send.
-         if (!IsPublishingEnabled(ref jobName)) return false;
+         if (!IsPublishingEnabled(jobName)) return false;
          await publisher.PublishAsync(claim.Message, cancellationToken);
          // Marking happens only after the send succeeds; a failure between them leaves the claim
          // for a later retry.
@@ -114,7 +114,7 @@ internal sealed class FeedInitialImportPublisher(
       return acknowledged;
    }
 
-   private bool IsPublishingEnabled(ref string jobName) =>
+   private bool IsPublishingEnabled(string jobName) =>
       configuration.GetValue<bool>("FeedPublishing:Enabled") &&
       ownership.GetOwner(jobName) == JobOwner.Queue;
 }

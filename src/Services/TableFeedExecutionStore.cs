@@ -246,7 +246,7 @@ internal sealed class TableFeedExecutionStore : IFeedExecutionQueryStore, IFeedE
         var partition = Partition(deploymentScope, jobName);
         var now = _timeProvider.GetUtcNow();
         var filter = TableClient.CreateQueryFilter(
-            $"PartitionKey eq {partition} and RowKey ge {"active-"} and RowKey lt {"active."} and State eq {Publishing} and PublicationLeaseUntilUtc le {(DateTimeOffset?)now}");
+            $"PartitionKey eq {partition} and RowKey ge {"active-"} and RowKey lt {"active."} and State eq {Publishing} and PublicationLeaseUntilUtc le {now}");
         await foreach (var row in _table.QueryAsync<FeedExecutionEntity>(filter, 100, null, cancellationToken))
         {
             var message = Deserialize(row);
