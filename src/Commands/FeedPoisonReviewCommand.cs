@@ -71,7 +71,7 @@ public static partial class FeedPoisonReviewCommand
                         var reviews=new List<FeedPoisonReview>();
                         // Reviews are buffered before printing so the output is a single JSON
                         // document.
-                        await using(var asyncReviews=service.ListAsync(selectJob().Name,cancellationToken).GetAsyncEnumerator(cancellationToken))while(await asyncReviews.MoveNextAsync())reviews.Add(asyncReviews.Current);
+                        await foreach(var review in service.ListAsync(selectJob().Name,cancellationToken))reviews.Add(review);
                         Console.WriteLine(JsonSerializer.Serialize(new{job=selectJob().Name,reviews},Json));
                         return 0;
                     case "inspect":

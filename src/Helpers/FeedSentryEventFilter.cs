@@ -64,10 +64,9 @@ internal sealed class FeedSentryEventFilter(FeedLogRedactor redactor)
 
             using var filtered = JsonDocument
                 .Parse(filteredBytes.ToArray());
-            var root = filtered.RootElement;
 
             // Clone keeps the element usable after the document is disposed.
-            return SentryEvent.FromJson(root.Clone());
+            return SentryEvent.FromJson(filtered.RootElement.Clone());
         }
         catch (Exception exception) when (!FeedExceptionPolicy.IsFatal(exception))
         {
