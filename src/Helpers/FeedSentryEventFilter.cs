@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using Sentry;
-using Sentry.Extensibility;
 
 namespace BraviNor.Base.Helpers;
 
